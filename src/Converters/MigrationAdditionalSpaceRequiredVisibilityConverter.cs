@@ -1,0 +1,33 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Data;
+
+namespace CruiseControlMigrationUI.Converters;
+
+/// <summary>
+/// Shows the element only when the status is 7. Null or non-int values collapse it, and the binding
+/// is one way only.
+/// </summary>
+public class MigrationAdditionalSpaceRequiredVisibilityConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, string? language)
+    {
+        if (value == null) return Visibility.Collapsed;
+        if (value is int)
+        {
+            switch ((int)value)
+            {
+                case 7:
+                    return Visibility.Visible;
+                default:
+                    return Visibility.Collapsed;
+            }
+        }
+
+        return Visibility.Collapsed;
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+    {
+        throw new NotImplementedException();
+    }
+}

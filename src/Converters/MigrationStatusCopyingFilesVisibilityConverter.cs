@@ -1,0 +1,35 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Data;
+
+namespace CruiseControlMigrationUI.Converters;
+
+/// <summary>
+/// Shows the element for statuses 11, 12 and 15. Null or non-int values collapse it, and
+/// ConvertBack throws.
+/// </summary>
+public class MigrationStatusCopyingFilesVisibilityConverter : IValueConverter
+{
+    object IValueConverter.Convert(object value, Type targetType, object parameter, string language)
+    {
+        if (value == null) return Visibility.Collapsed;
+        if (value is int)
+        {
+            switch ((int)value)
+            {
+                case 15:
+                case 12:
+                case 11:
+                    return Visibility.Visible;
+                default:
+                    return Visibility.Collapsed;
+            }
+        }
+
+        return Visibility.Collapsed;
+    }
+
+    object IValueConverter.ConvertBack(object value, Type targetType, object parameter, string language)
+    {
+        throw new NotImplementedException();
+    }
+}
