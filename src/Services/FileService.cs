@@ -420,8 +420,8 @@ public class FileService : IFileService
                 // runs.
                 if (dir.Name == "Updates" && sourceDir.Contains("LocalState"))
                 {
-                    Directory.CreateDirectory(destinationDir + "\\Applied Updates");
-                    using (File.Create(destinationDir + "\\update.txt"))
+                    Directory.CreateDirectory(Path.Combine(destinationDir, "Applied Updates"));
+                    using (File.Create(Path.Combine(destinationDir, "update.txt")))
                     {
                         return;
                     }
@@ -616,9 +616,10 @@ public class FileService : IFileService
                 foreach (var subDir in dirs)
                 {
                     // Builds the entry path relative to the root, e.g. "root\Map Imports\a"
-                    // becomes "Map Imports\a". This depends on subDir.FullName starting with
-                    // rootDirectoryPath exactly as given, with no trailing separator.
-                    var subDirPath = subDir.FullName.Replace(rootDirectoryPath + @"\", String.Empty);
+                    // becomes "Map Imports\a", cutting the root with the platform's separator.
+                    // This depends on subDir.FullName starting with rootDirectoryPath exactly as
+                    // given, with no trailing separator.
+                    var subDirPath = subDir.FullName.Replace(rootDirectoryPath + Path.DirectorySeparatorChar, String.Empty);
                     await AddToZipEntryAsync(zipArchive, rootDirectoryPath, subDirPath, progress);
                 }
 

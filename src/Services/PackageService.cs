@@ -69,7 +69,7 @@ public class PackageService : IPackageService
             var packageManager = new PackageManager();
             // Dependencies must sit in Dependencies\x86 next to the installer. Directory.GetFiles
             // throws if that folder is missing, and every file in it is passed on as a dependency.
-            var folderPath = $@"{Path.GetDirectoryName(path)}\Dependencies\x86\";
+            var folderPath = Path.Combine(Path.GetDirectoryName(path)!, "Dependencies", "x86");
             var dependencies = Directory.GetFiles(folderPath);
             var dependencyList = new List<Uri>();
             dependencies.ToList().ForEach(file => { dependencyList.Add(new Uri(file)); });

@@ -23,6 +23,8 @@ using Windows.System;
 using Windows.System.Diagnostics;
 
 using Application = CruiseControlMigrationUI.Utils.Application;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using Status = CruiseControlMigrationUI.Enums.MigrationStatus;
 using Task = System.Threading.Tasks.Task;
 
 namespace CruiseControlMigrationUI.ViewModels;
@@ -287,7 +289,7 @@ public class MainViewModel : ObservableObject
 					long shortFall = FileService.QueryAvailableSpace(localApplicationPath);
 					if (shortFall > 0)
 					{
-						ErrorMessage = $"Unfortunately your system doesn't have enough space to perform the migration. Please free up {shortFall} MB before running this utility again.";
+						ErrorMessage = $"Unfortunately your system doesn't have enough space to perform the migration. Please free up {shortFall / 1000000:n0} MB before running this utility again.";
 						MigrationItem.Status = Status.InsufficientSpace;
 						return;
 					}

@@ -1,0 +1,33 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Data;
+
+namespace CruiseControlMigrationUI.Converters;
+
+/// <summary>
+/// Shows the element only when the status is 3 (found, ready to migrate). Null or non-int values
+/// collapse it, and ConvertBack throws.
+/// </summary>
+public class MigrationFoundVisibilityConverter : IValueConverter
+{
+    object IValueConverter.Convert(object? value, Type targetType, object? parameter, string? language)
+    {
+        if (value == null) return Visibility.Collapsed;
+        if (value is int)
+        {
+            switch ((int)value)
+            {
+                case 3:
+                    return Visibility.Visible;
+                default:
+                    return Visibility.Collapsed;
+            }
+        }
+
+        return Visibility.Collapsed;
+    }
+
+    object IValueConverter.ConvertBack(object value, Type targetType, object parameter, string language)
+    {
+        throw new NotImplementedException();
+    }
+}
