@@ -18,7 +18,9 @@ public partial class App : Microsoft.UI.Xaml.Application
 	/// <summary>
 	/// Where Serilog writes the day's log, log-yyyyMMdd.txt, which UploadErrorLog uploads on errors.
 	/// </summary>
-	public static string LogsFolderPath { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CruiseControlMigrationUI", "Logs");
+	public static string LogsFolderPath { get; } = Path.Combine(
+		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+		"CruiseControlMigrationUI", "Logs");
 
 	public App()
 	{
@@ -44,10 +46,13 @@ public partial class App : Microsoft.UI.Xaml.Application
 		InitializeComponent();
 	}
 
+	public static MainWindow? MainWindow { get; private set; }
+
 	public static T GetService<T>() where T : class => ((App)Current)._host.Services.GetRequiredService<T>();
 
 	protected override void OnLaunched(LaunchActivatedEventArgs args)
 	{
-		new MainWindow().Activate();
+		MainWindow = new MainWindow();
+		MainWindow.Activate();
 	}
 }

@@ -11,7 +11,7 @@ namespace Windows.Management.Deployment;
 public class PackageManager
 {
     private static string PackagesFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Packages");
 
     public IEnumerable<Package> FindPackagesForUser(string userSecurityId) =>
         (Directory.Exists(PackagesFolder) ? Directory.GetDirectories(PackagesFolder) : [])
