@@ -73,8 +73,10 @@ public sealed class AppHost : IDisposable
         return result.Task;
     }
 
-    public static Task<Visibility> SectionVisibility(string name) =>
-        OnUi(() => ((UIElement)((FrameworkElement)App.MainWindow!.Content).FindName(name)).Visibility);
+    /// <summary>A named section of the main window; read it on the UI thread.</summary>
+    public static FrameworkElement Section(string name) => (FrameworkElement)((FrameworkElement)App.MainWindow!.Content).FindName(name);
+
+    public static Task<Visibility> SectionVisibility(string name) => OnUi(() => Section(name).Visibility);
 
     public static async Task Until(Func<bool> condition, int seconds = 90)
     {

@@ -74,7 +74,7 @@ public class JobTests
             {
                 viewModel.MigrationItem.Status = MigrationStatus.StepOne;
                 viewModel.OperationProgress = 42;
-                return ((ProgressBar)((StackPanel)((FrameworkElement)App.MainWindow!.Content).FindName("CopyingFilesSection")).Children[1]).Value;
+                return ((ProgressBar)((StackPanel)AppHost.Section("CopyingFilesSection")).Children[1]).Value;
             });
             Assert.Equal(42, progress);
             Assert.Equal(Visibility.Visible, await AppHost.SectionVisibility("CopyingFilesSection"));
@@ -84,7 +84,7 @@ public class JobTests
             {
                 viewModel.MigrationItem.Status = MigrationStatus.Error;
                 viewModel.ErrorMessage = "Disk failed";
-                return ((TextBlock)((StackPanel)((FrameworkElement)App.MainWindow!.Content).FindName("ErrorSection")).Children[1]).Text;
+                return ((TextBlock)((StackPanel)AppHost.Section("ErrorSection")).Children[1]).Text;
             });
             Assert.Equal("Disk failed", message);
             Assert.Equal(Visibility.Visible, await AppHost.SectionVisibility("ErrorSection"));
