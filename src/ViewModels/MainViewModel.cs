@@ -257,9 +257,9 @@ public class MainViewModel : ObservableObject
 				_log.Information("Found Version " + version.VersionNumber + " on server");
 				MigrationItem.NewVersionNumber = version.VersionNumber;
 
-				// The two version strings are compared as strings. If the installed version is
-				// equal or higher, setup ends with NoUpgradeRequired and nothing is downloaded.
-				if (currentPackageVersionNumber.CompareTo(version.VersionNumber) >= 0)
+				// The two version strings are compared as four-part versions. If the installed version
+				// is equal or higher, setup ends with NoUpgradeRequired and nothing is downloaded.
+				if (System.Version.Parse(currentPackageVersionNumber).CompareTo(System.Version.Parse(version.VersionNumber)) >= 0)
 				{
 					MigrationItem.Status = Status.NoUpgradeRequired;
 					_log.Warning($"Currently installed version ({currentPackageVersionNumber}) is greater than or equal to version from server ({version.VersionNumber})");

@@ -18,6 +18,9 @@ public class JobTests
 
         Assert.Equal(Visibility.Visible, await AppHost.SectionVisibility("NotInstalledSection"));
         Assert.Equal(Visibility.Collapsed, await AppHost.SectionVisibility("ReadySection"));
+        var lines = await AppHost.OnUi(() => ((Panel)AppHost.Section("ReadySection").Parent).Children.OfType<TextBlock>().Select(line => line.Text).ToList());
+        Assert.Contains(AppHost.ViewModel.UtilVersionNumber, lines);
+        Assert.Contains("Connected", lines);
         Assert.True(File.Exists(Path.Combine(App.LogsFolderPath, $"log-{DateTime.Now:yyyyMMdd}.txt")));
     }
 

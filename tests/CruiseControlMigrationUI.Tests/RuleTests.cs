@@ -37,6 +37,7 @@ public class RuleTests
 
     [Theory]
     [InlineData("Current Forestry", "2.0.0.0", false)]
+    [InlineData("Newer Forestry", "10.0.0.0", false)]
     [InlineData("Same Publisher Forestry", "1.0.0.0", true)]
     public async Task StartupCheck_NeedsNoUpgrade_WhenInstalledIsNotOlderOrPublisherIsTheSame(string organization, string installedVersion, bool samePublisher)
     {
