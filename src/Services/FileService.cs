@@ -184,6 +184,7 @@ public class FileService : IFileService
     {
         using (MethodContext(_log, nameof(ZipCriticalFiles), true))
         {
+            string? tempFolder = null;
             try
             {
                 var localStateFolder = new DirectoryInfo(localStateFolderPath);
@@ -220,7 +221,7 @@ public class FileService : IFileService
                     }
                 }
 
-                var tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 Directory.CreateDirectory(tempFolder);
 
                 CopyFile("CRUISE_CONTROL_SL_DB.sqlite", tempFolder);
@@ -233,14 +234,14 @@ public class FileService : IFileService
                 // CreateFromDirectory throws if a zip with this name already exists.
                 ZipFile.CreateFromDirectory(tempFolder, fullZipFilepath);
 
-                // The temp folder is deleted only on success. An exception leaves it behind in the
-                // temp path.
+                // The temp folder is deleted here on success, and in the catch below on failure.
                 Directory.Delete(tempFolder, true);
                 return fullZipFilepath;
             }
             catch (Exception ex)
             {
                 _log.Error(ex, "Error in ZipCriticalFiles");
+                if (Directory.Exists(tempFolder)) Directory.Delete(tempFolder, true);
                 throw;
             }
         }
@@ -257,8 +258,8 @@ public class FileService : IFileService
                 _ = new DirectoryInfo(localStateFolderPath);
 
                 var tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-                // This temp folder is created but never used or deleted by the async path, so each
-                // call leaves an empty folder behind.
+                // This temp folder is not used by the async path, and it is deleted once the zip
+                // is written.
                 Directory.CreateDirectory(tempFolder);
 
                 var processedFileCount = Directory.Exists(Path.Combine(localStateFolderPath, "Processed Files"))
@@ -320,6 +321,7 @@ public class FileService : IFileService
                 }
 
                 _log.Information("End zip file");
+                Directory.Delete(tempFolder);
 
                 // Resets both counters so the next CopyFolderAsync or zip starts its progress from
                 // zero. This is skipped when an exception is thrown, leaving stale counts in the
@@ -416,10 +418,11 @@ public class FileService : IFileService
                 // An "Updates" folder under a LocalState path is not copied. Instead the
                 // destination gets an empty "Applied Updates" folder and an empty update.txt, and
                 // the method returns before any of its files or subfolders are copied. Those files
-                // were counted in _totalFiles, so progress will not reach 100% when this branch
-                // runs.
+                // were counted in _totalFiles, so they are counted as processed here.
                 if (dir.Name == "Updates" && sourceDir.Contains("LocalState"))
                 {
+                    _processedFiles += dir.GetFiles("*.*", SearchOption.AllDirectories).Length;
+                    progress.Report((double)_processedFiles / _totalFiles * 100);
                     Directory.CreateDirectory(Path.Combine(destinationDir, "Applied Updates"));
                     using (File.Create(Path.Combine(destinationDir, "update.txt")))
                     {
@@ -598,13 +601,13 @@ public class FileService : IFileService
 
 
                 // Adds an explicit folder entry so empty directories still appear in the archive.
-                // The backslash separator is used for every entry name.
-                await Task.Run(() => zipArchive.CreateEntry(directoryPath + @"\"));
+                // The zip format's forward slash separates every entry name.
+                await Task.Run(() => zipArchive.CreateEntry(directoryPath + "/"));
 
                 foreach (var file in dir.GetFiles())
                 {
                     await Task.Run(() => zipArchive.CreateEntryFromFile(file.FullName,
-                        directoryPath + @"\" + file.Name));
+                        directoryPath + "/" + file.Name));
                     _processedFiles++;
 
                     // Calculate and report progress
@@ -616,10 +619,10 @@ public class FileService : IFileService
                 foreach (var subDir in dirs)
                 {
                     // Builds the entry path relative to the root, e.g. "root\Map Imports\a"
-                    // becomes "Map Imports\a", cutting the root with the platform's separator.
+                    // becomes "Map Imports/a", cutting the root with the platform's separator.
                     // This depends on subDir.FullName starting with rootDirectoryPath exactly as
                     // given, with no trailing separator.
-                    var subDirPath = subDir.FullName.Replace(rootDirectoryPath + Path.DirectorySeparatorChar, String.Empty);
+                    var subDirPath = subDir.FullName.Replace(rootDirectoryPath + Path.DirectorySeparatorChar, String.Empty).Replace(Path.DirectorySeparatorChar, '/');
                     await AddToZipEntryAsync(zipArchive, rootDirectoryPath, subDirPath, progress);
                 }
 

@@ -75,8 +75,15 @@ public class PackageService : IPackageService
             dependencies.ToList().ForEach(file => { dependencyList.Add(new Uri(file)); });
             var deploymentOperation = packageManager.AddPackageAsync(packageUri, dependencyList, DeploymentOptions.None);
 
-            // Awaiting first ensures Status is final before the checks below read it.
-            await deploymentOperation;
+            // Awaiting first ensures Status is final before the checks below read it. A failed
+            // operation throws when awaited, so that is caught here and the Error check reports it.
+            try
+            {
+                await deploymentOperation;
+            }
+            catch (Exception)
+            {
+            }
             if (deploymentOperation.Status == AsyncStatus.Error)
             {
                 var deploymentResult = deploymentOperation.GetResults();
@@ -117,7 +124,15 @@ public class PackageService : IPackageService
             // Removal uses the full name, so only the exact installed version and architecture is
             // removed.
             var deploymentOperation = packageManager.RemovePackageAsync(pkg.Id.FullName);
-            await deploymentOperation;
+            // A failed removal throws when awaited, so that is caught here and the Error check
+            // reports it.
+            try
+            {
+                await deploymentOperation;
+            }
+            catch (Exception)
+            {
+            }
             if (deploymentOperation.Status == AsyncStatus.Error)
             {
                 var deploymentResult = deploymentOperation.GetResults();

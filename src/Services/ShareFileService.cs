@@ -122,8 +122,8 @@ public class ShareFileService : IShareFileService
             _log.Information("Found the admin sub-directory");
 
             //open the backup file for the buffered i/o operations
-            var fileStream = File.Open(filePath, FileMode.Open);
-            var fileReader = new BinaryReader(fileStream);
+            using var fileStream = File.Open(filePath, FileMode.Open);
+            using var fileReader = new BinaryReader(fileStream);
             var uploadSpec = new UploadSpecificationRequest
             {
                 FileName = fileName,
@@ -186,8 +186,8 @@ public class ShareFileService : IShareFileService
             if (!_shareFileClient.BaseUri.ToString().Contains("landmark")) await Login();
 
             var errorFolder = await _shareFileClient.Items.Get(_errorLogFolderUrl).ExecuteAsync();
-            var dataFile = File.Open(filePath, FileMode.Open);
-            var dataFileReader = new BinaryReader(dataFile);
+            using var dataFile = File.Open(filePath, FileMode.Open);
+            using var dataFileReader = new BinaryReader(dataFile);
             var uploadSpec = new UploadSpecificationRequest
             {
                 FileName = fileName,

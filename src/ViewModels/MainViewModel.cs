@@ -354,8 +354,9 @@ public class MainViewModel : ObservableObject
 					{ OperationProgress = (int)p; });
 				});
 
-				// The download is written to Downloads as CruiseControl_<version>.zip.
-				using (FileStream stream = new(filePath, FileMode.OpenOrCreate))
+				// The download is written to Downloads as CruiseControl_<version>.zip, replacing any
+				// earlier file of that name.
+				using (FileStream stream = new(filePath, FileMode.Create))
 				{
 					await ShareFileService.DownloadStreamByUriAsync(version.SharefileCloudApiUrl, stream, progress);
 					_log.Information("Download complete");
@@ -439,9 +440,9 @@ public class MainViewModel : ObservableObject
 				_log.Debug("databasePath = " + databasePath);
 				using SQLiteConnection connection = new("Data Source=" + databasePath);
 				connection.Open();
-				SQLiteCommand command = connection.CreateCommand();
+				using SQLiteCommand command = connection.CreateCommand();
 				command.CommandText = "select * from SL_ADMINISTRATIVE";
-				SQLiteDataReader dr = command.ExecuteReader();
+				using SQLiteDataReader dr = command.ExecuteReader();
 				// Only the first row is read. A missing ORGANIZATION_NAME column makes GetOrdinal
 				// throw, and the exception is logged and rethrown.
 				if (dr.Read())

@@ -1,7 +1,7 @@
 // Stand-in for the Windows host's package deployment (Windows.Management.Deployment), which Uno
 // does not implement. Installed packages live in <LocalApplicationData>/Packages/<FamilyName>/,
 // each holding its bundle and LocalState/. A failed deployment ends with Status Error, ErrorCode
-// and ErrorText set.
+// and ErrorText set, and awaiting it throws, as on Windows.
 using System.Runtime.CompilerServices;
 using Windows.ApplicationModel;
 using Windows.Foundation;
@@ -51,7 +51,7 @@ public class DeploymentResult
     public string ErrorText { get; internal set; } = "";
 }
 
-/// <summary>The running deployment: awaitable, and Status is final once awaited.</summary>
+/// <summary>The running deployment: awaitable, and Status is final once awaited or failed.</summary>
 public class DeploymentOperation
 {
     private readonly Task _task;
@@ -71,6 +71,7 @@ public class DeploymentOperation
                 ErrorCode = e;
                 _result.ErrorText = e.Message;
                 Status = AsyncStatus.Error;
+                throw;
             }
         });
     }

@@ -58,13 +58,15 @@ public class RuleTests
         Assert.Equal(MigrationStatus.Found, await Scenario.Settled(viewModel));
         // The package is gone from the user's packages, or the downloaded bundle is gone.
         File.Delete(uninstallFails ? Path.Combine(scenario.OldPackageFolder, "CruiseControl.appxbundle") : viewModel.MigrationItem!.NewInstallPath);
-        viewModel.MigrationItem!.CloudBackup = false;
 
         await viewModel.MigrateAsync();
 
-        Assert.Equal(MigrationStatus.Error, viewModel.MigrationItem.Status);
+        Assert.Equal(MigrationStatus.Error, viewModel.MigrationItem!.Status);
         Assert.StartsWith(message, viewModel.ErrorMessage);
         Assert.False(Directory.Exists(scenario.NewPackageFolder));
+        // The uploads have let go of the backup zip and the day's log.
+        File.Open(Directory.GetFiles(scenario.Downloads, "BACKUP_*.zip").Single(), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        File.Open(Path.Combine(App.LogsFolderPath, $"log-{DateTime.Now:yyyyMMdd}.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
     }
 
     [Fact]
@@ -113,7 +115,7 @@ public class RuleTests
 
         using var zip = ZipFile.OpenRead(Path.Combine(scenario.Downloads, zipName));
         Assert.Equal(
-            ["CRUISE_CONTROL_SL_DB.sqlite", "Map Imports/a\\", "Map Imports/a\\map.txt", "Map Imports\\", "SL_ONPOINT.sqlite", "Templates\\", "Templates\\t.xml"],
+            ["CRUISE_CONTROL_SL_DB.sqlite", "Map Imports/", "Map Imports/a/", "Map Imports/a/map.txt", "SL_ONPOINT.sqlite", "Templates/", "Templates/t.xml"],
             zip.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
     }
 }
