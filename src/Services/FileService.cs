@@ -191,7 +191,7 @@ public class FileService : IFileService
 
                 void CopyFile(string fileName, string destinationFolderPath)
                 {
-                    var fileInfo = localStateFolder.GetFiles().Where(@if => @if.Name == fileName)
+                    var fileInfo = localStateFolder.GetFiles().Where(f => f.Name == fileName)
                         .FirstOrDefault();
                     if (fileInfo != null)
                     {
@@ -207,7 +207,7 @@ public class FileService : IFileService
 
                 void CopyFolder(string folderName, string destinationFolderPath)
                 {
-                    var subFolder = localStateFolder.GetDirectories().Where(@is => @is.Name == folderName)
+                    var subFolder = localStateFolder.GetDirectories().Where(d => d.Name == folderName)
                         .FirstOrDefault();
                     if (subFolder != null)
                     {
@@ -254,9 +254,6 @@ public class FileService : IFileService
         {
             try
             {
-                // No DirectoryInfo result is used. Paths below are built directly from the string.
-                _ = new DirectoryInfo(localStateFolderPath);
-
                 var tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                 // This temp folder is not used by the async path, and it is deleted once the zip
                 // is written.
@@ -289,8 +286,7 @@ public class FileService : IFileService
                 _log.Information("Start zip file");
 
                 var zipFilePath = Path.Combine(UserDataPaths.GetDefault().Downloads, zipFileName);
-                using (var archive = ZipFile.Open(Path.Combine(UserDataPaths.GetDefault().Downloads, zipFileName),
-                           ZipArchiveMode.Create))
+                using (var archive = ZipFile.Open(zipFilePath, ZipArchiveMode.Create))
                 {
                     // The main database is added with no existence check, so if it is missing, the
                     // whole zip fails and the exception is rethrown. SL_ONPOINT below is optional.

@@ -196,7 +196,7 @@ public class ShareFileService : IShareFileService
                 Parent = errorFolder.url
             };
             var uploader = _shareFileClient.GetAsyncFileUploader(uploadSpec, dataFile);
-            var uploadResult = await uploader.UploadAsync();
+            await uploader.UploadAsync();
 
             return true;
         }
@@ -224,8 +224,7 @@ public class ShareFileService : IShareFileService
     public async Task DownloadStreamByUriAsync(string uri, Stream stream, IProgress<double> progress)
     {
         var item = await _shareFileClient.Items.Get(new Uri(uri)).ExecuteAsync();
-        AsyncFileDownloader downloader;
-        downloader = _shareFileClient.GetAsyncFileDownloader(item);
+        AsyncFileDownloader downloader = _shareFileClient.GetAsyncFileDownloader(item);
         downloader.OnTransferProgress += (_, e) =>
         {
             // Progress here is not logged, unlike during upload.

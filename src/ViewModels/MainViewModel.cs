@@ -243,9 +243,9 @@ public class MainViewModel : ObservableObject
 				string localApplicationPath = PackageService.GetLocalStatePath(packageResult);
 				_log.Information("localApplicationPath = " + localApplicationPath);
 
-				// GetOrganizatonName returns null when SL_ADMINISTRATIVE has no rows. That null is
+				// GetOrganizationName returns null when SL_ADMINISTRATIVE has no rows. That null is
 				// still logged and sent to the server.
-				string orgName = GetOrganizatonName(Path.Combine(localApplicationPath, "CRUISE_CONTROL_SL_DB.sqlite"));
+				string orgName = GetOrganizationName(Path.Combine(localApplicationPath, "CRUISE_CONTROL_SL_DB.sqlite"));
 				_log.Information("Organization Name = " + orgName);
 				MigrationItem.OrganizationName = orgName;
 
@@ -339,7 +339,7 @@ public class MainViewModel : ObservableObject
 			{
 				await ShareFileService.Login();
 
-				string zipFileName = ("CruiseControl_" + version.VersionNumber + ".zip");
+				string zipFileName = "CruiseControl_" + version.VersionNumber + ".zip";
 				string filePath = Path.Combine(UserDataPaths.GetDefault().Downloads, zipFileName);
 				_log.Information($"Downloding version {version.VersionNumber} to {zipFileName} in Downloads folder");
 
@@ -362,7 +362,7 @@ public class MainViewModel : ObservableObject
 					_log.Information("Download complete");
 				}
 
-				string unzipFolderName = ("CruiseControl_" + version.VersionNumber);
+				string unzipFolderName = "CruiseControl_" + version.VersionNumber;
 				string unzipPath = Path.Combine(UserDataPaths.GetDefault().Downloads, unzipFolderName);
 
 				//if the folder already exists delete it
@@ -431,9 +431,9 @@ public class MainViewModel : ObservableObject
 		}
 	}
 
-	private static string? GetOrganizatonName(string databasePath)
+	private static string? GetOrganizationName(string databasePath)
 	{
-		using (Logging.MethodContext(_log, nameof(GetOrganizatonName), true))
+		using (Logging.MethodContext(_log, nameof(GetOrganizationName), true))
 		{
 			try
 			{
