@@ -1,11 +1,12 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element only when the status is 7. Null or non-int values collapse it, and the binding
-/// is one way only.
+/// Shows the element only when the status is InsufficientSpace. Null or non-int values collapse it,
+/// and the binding is one way only.
 /// </summary>
 public class MigrationAdditionalSpaceRequiredVisibilityConverter : IValueConverter
 {
@@ -16,7 +17,7 @@ public class MigrationAdditionalSpaceRequiredVisibilityConverter : IValueConvert
         {
             switch ((int)value)
             {
-                case 7:
+                case MigrationStatus.InsufficientSpace:
                     return Visibility.Visible;
                 default:
                     return Visibility.Collapsed;

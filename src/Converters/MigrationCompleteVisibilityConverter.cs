@@ -1,10 +1,11 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element only when the status is 10. Null or non-int values collapse it, and the
+/// Shows the element only when the status is Complete. Null or non-int values collapse it, and the
 /// binding is one way only.
 /// </summary>
 public class MigrationCompleteVisibilityConverter : IValueConverter
@@ -16,7 +17,7 @@ public class MigrationCompleteVisibilityConverter : IValueConverter
         {
             switch ((int)value)
             {
-                case 10:
+                case MigrationStatus.Complete:
                     return Visibility.Visible;
                 default:
                     return Visibility.Collapsed;

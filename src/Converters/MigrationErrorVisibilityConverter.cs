@@ -1,11 +1,12 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element only when the status is 2. Null or non-int values collapse it, and the binding
-/// is one way only.
+/// Shows the element only when the status is Error. Null or non-int values collapse it, and the
+/// binding is one way only.
 /// </summary>
 public class MigrationErrorVisibilityConverter : IValueConverter
 {
@@ -16,7 +17,7 @@ public class MigrationErrorVisibilityConverter : IValueConverter
         {
             switch ((int)value)
             {
-                case 2:
+                case MigrationStatus.Error:
                     return Visibility.Visible;
                 default:
                     return Visibility.Collapsed;

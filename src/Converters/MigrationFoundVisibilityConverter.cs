@@ -1,10 +1,11 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element only when the status is 3 (found, ready to migrate). Null or non-int values
+/// Shows the element only when the status is Found (ready to migrate). Null or non-int values
 /// collapse it, and ConvertBack throws.
 /// </summary>
 public class MigrationFoundVisibilityConverter : IValueConverter
@@ -16,7 +17,7 @@ public class MigrationFoundVisibilityConverter : IValueConverter
         {
             switch ((int)value)
             {
-                case 3:
+                case MigrationStatus.Found:
                     return Visibility.Visible;
                 default:
                     return Visibility.Collapsed;

@@ -1,11 +1,12 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element only when the status is 4. It is implemented explicitly, so it is usable only
-/// through IValueConverter.
+/// Shows the element only when the status is NotFound. It is implemented explicitly, so it is
+/// usable only through IValueConverter.
 /// </summary>
 public class MigrationNotInstalledVisibilityConverter : IValueConverter
 {
@@ -16,7 +17,7 @@ public class MigrationNotInstalledVisibilityConverter : IValueConverter
         {
             switch ((int)value)
             {
-                case 4:
+                case MigrationStatus.NotFound:
                     return Visibility.Visible;
                 default:
                     return Visibility.Collapsed;

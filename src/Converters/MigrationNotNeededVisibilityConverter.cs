@@ -1,11 +1,12 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element only when the status is 5. It is implemented explicitly, so it is usable only
-/// through IValueConverter.
+/// Shows the element only when the status is NoUpgradeRequired. It is implemented explicitly, so it
+/// is usable only through IValueConverter.
 /// </summary>
 public class MigrationNotNeededVisibilityConverter : IValueConverter
 {
@@ -16,7 +17,7 @@ public class MigrationNotNeededVisibilityConverter : IValueConverter
         {
             switch ((int)value)
             {
-                case 5:
+                case MigrationStatus.NoUpgradeRequired:
                     return Visibility.Visible;
                 default:
                     return Visibility.Collapsed;

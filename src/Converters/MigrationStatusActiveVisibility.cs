@@ -1,11 +1,12 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element for statuses 1, 13 and 14. Null or non-int values collapse it, and ConvertBack
-/// throws.
+/// Shows the element for Start, Running (also StepTwo) and DownloadingUpgrade (also StepThree).
+/// Null or non-int values collapse it, and ConvertBack throws.
 /// </summary>
 public class MigrationStatusActiveVisibility : IValueConverter
 {
@@ -16,9 +17,9 @@ public class MigrationStatusActiveVisibility : IValueConverter
         {
             switch ((int)value)
             {
-                case 1:
-                case 13:
-                case 14:
+                case MigrationStatus.Start:
+                case MigrationStatus.Running:
+                case MigrationStatus.DownloadingUpgrade:
                     return Visibility.Visible;
 
                 default:

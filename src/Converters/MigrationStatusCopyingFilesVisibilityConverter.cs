@@ -1,11 +1,12 @@
+using CruiseControlMigrationUI.Enums;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 
 namespace CruiseControlMigrationUI.Converters;
 
 /// <summary>
-/// Shows the element for statuses 11, 12 and 15. Null or non-int values collapse it, and
-/// ConvertBack throws.
+/// Shows the element for StepFour, StepOne and BackingUpLocalState. Null or non-int values collapse
+/// it, and ConvertBack throws.
 /// </summary>
 public class MigrationStatusCopyingFilesVisibilityConverter : IValueConverter
 {
@@ -16,9 +17,9 @@ public class MigrationStatusCopyingFilesVisibilityConverter : IValueConverter
         {
             switch ((int)value)
             {
-                case 15:
-                case 12:
-                case 11:
+                case MigrationStatus.StepFour:
+                case MigrationStatus.StepOne:
+                case MigrationStatus.BackingUpLocalState:
                     return Visibility.Visible;
                 default:
                     return Visibility.Collapsed;
